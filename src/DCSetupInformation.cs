@@ -198,7 +198,7 @@ namespace IEDiagDLL
 
             // Only XP and Server 2003 use the appdata branding log path; every other OS uses the
             // user profile path.
-            if (m_IEConfig.OSSKU == GeneralUtils.OSSKU.WINDOWS_XP || m_IEConfig.OSSKU == GeneralUtils.OSSKU.Windows_Server_2003)
+            if (m_IEConfig.OSSKU == IEConfig.SKU_WINDOWSXP || m_IEConfig.OSSKU == IEConfig.SKU_WINDOWSSERVER2K3)
             {
                 getFiles(m_logPathsForXP);
             }

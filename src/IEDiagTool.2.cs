@@ -25,7 +25,8 @@ namespace IEDiagDLL
     {
         Data,
         Errors,
-        Xslt
+        Xslt,
+        SolicitedData
     }
 
     internal enum IEDiagToolType
@@ -246,6 +247,16 @@ namespace IEDiagDLL
         NLM_CONNECTIVITY GetConnectivity();
     }
 
+    /// <summary>
+    /// The system Network List Manager COM class; created with new and used through
+    /// INetworkListManager.
+    /// </summary>
+    [ComImport]
+    [GuidAttribute("DCB00C01-570F-4A9B-8D69-199FDBA5723B")]
+    public class NetworkListManager
+    {
+    }
+
     internal enum LogFileCompressionTypes
     {
         NoCompression,
@@ -257,7 +268,9 @@ namespace IEDiagDLL
     {
         None,
         IE,
-        Fixed
+        Fixed,
+        Direct,
+        Default
     }
 
     internal enum ADDON_TYPES
