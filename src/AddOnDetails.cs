@@ -384,9 +384,8 @@ namespace IEDiagDLL
                         if (regProgId != null)
                         {
                             String strProgId = (String)regProgId.GetValue("");
-                            // For 64-bit, the ProgID path gets a Wow6432Node segment. For other
-                            // bitness it gets a bare extra backslash.
-                            m_regKeys.Add(new RegKeyDetails(Registry.ClassesRoot.Name + "\\" + (m_nArchitectureBitness == 64?"Wow6432Node\\":"\\") + strProgId, 
+                            // For 64-bit, the ProgID path gets a Wow6432Node segment.
+                            m_regKeys.Add(new RegKeyDetails(Registry.ClassesRoot.Name + "\\" + (m_nArchitectureBitness == 64 ? "Wow6432Node\\" : "") + strProgId, 
                                                             true));
                             regProgId.Close();
                         }
@@ -398,7 +397,7 @@ namespace IEDiagDLL
                         if (regVerIndProgId != null)
                         {
                             String strVerIndProgId = (String)regVerIndProgId.GetValue("");
-                            m_regKeys.Add(new RegKeyDetails(Registry.ClassesRoot.Name + "\\" + (m_nArchitectureBitness == 64 ? "Wow6432Node\\" : "\\") + strVerIndProgId, 
+                            m_regKeys.Add(new RegKeyDetails(Registry.ClassesRoot.Name + "\\" + (m_nArchitectureBitness == 64 ? "Wow6432Node\\" : "") + strVerIndProgId, 
                                                             true));
                             regVerIndProgId.Close();
                         }

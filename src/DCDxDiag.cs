@@ -47,9 +47,8 @@ namespace IEDiagDLL
 
             string m_DxDiagPath = System.Environment.ExpandEnvironmentVariables("%windir%\\system32\\dxdiag.exe");
             string[] processPaths = new string[] {m_DxDiagPath};
-            // The path is not quoted, so a temp directory containing spaces would split it into
-            // several arguments.
-            string[] arguments = new string[] { "/x " + m_xmlFile };
+            // The path is quoted, so a temp directory containing spaces stays one argument.
+            string[] arguments = new string[] { "/x \"" + m_xmlFile + "\"" };
             List<Process> processes;
 
             try

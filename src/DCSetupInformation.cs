@@ -91,9 +91,9 @@ namespace IEDiagDLL
             {
                 //build destination path
                 path        = @"%temp%\";
-                // Slashes and colons become underscores, so c:\windows\ie8.log is copied to
-                // %temp%\c__windows_ie8.log.
-                logName     = fileToCopy.FullName.Replace('\\', '_');
+                // Backslashes, slashes and colons become underscores, so c:\windows\ie8.log is
+                // copied to %temp%\c__windows_ie8.log.
+                logName     = fileToCopy.FullName.Replace('\\', '_').Replace('/', '_');
                 logName     = logName.Replace(':', '_');
                 path        = path + logName;
                 path        = Environment.ExpandEnvironmentVariables(path);

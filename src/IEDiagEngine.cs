@@ -180,8 +180,17 @@ namespace IEDiagDLL
                         }
                     }
 
-                    // No branch creates Mechanic tools, so the mechanic collection and its list
-                    // stay empty.
+                    if ((iedDLLType.BaseType.FullName == "IEDiagDLL.Mechanic") && (m_fIncludeMechanics))
+                    {
+                        Mechanic mechanic = (Mechanic)iedDLLAssembly.CreateInstance(iedDLLType.FullName);
+                        if (mechanic.Enabled && mechanic.Init(m_IEConfig))
+                        {
+                            mechanic.ToolStatusUpdate += AppendSubStatus;
+                            m_Mechanics.Add(mechanic);
+                            m_arrMechanicDetails.Add(new MechanicDetails(mechanic.ID, mechanic.Name, mechanic.Description, mechanic.IsHidden, IEDiagToolType.Mechanic));
+                        }
+                    }
+
                     if ((iedDLLType.BaseType.FullName == "IEDiagDLL.CaptureTool") && (m_fIncludeCaptures))
                     {
                         CaptureTool captureTool = (CaptureTool)iedDLLAssembly.CreateInstance(iedDLLType.FullName);
@@ -598,17 +607,9 @@ namespace IEDiagDLL
                 //For compressed data, we first save it to a temp XML file and then
                 //compress the temp XML file to an external file.
                 String TempDirectory = m_IEConfig.GetTempDirectory();
-                // Example: "C:\out\log.cab" with TEMP "C:\T" gives "C:\T\log.xml". A name with no
-                // dot makes LastIndexOf return -1, and Substring throws.
-                if (compressedFilename.IndexOf('\\') >= 0)
-                {
-                    tempFilename = compressedFilename.Substring(compressedFilename.LastIndexOf('\\'));
-                }
-                else
-                {
-                    tempFilename = '\\' + compressedFilename;
-                }
-                tempFilename = (TempDirectory + tempFilename.Substring(0, tempFilename.LastIndexOf('.')) + ".xml");
+                // Example: "C:\out\log.cab" with TEMP "C:\T" gives "C:\T\log.xml"; the name is
+                // taken from the file name alone.
+                tempFilename = (TempDirectory + '\\' + Path.GetFileNameWithoutExtension(compressedFilename) + ".xml");
             }
 
             if (PRESERVE_XML_WHITESPACE)

@@ -467,7 +467,7 @@ namespace IEDiagDLL
                     // Only read the values if not tossed.  If the
                     // registry key is supposed to be tossed, no data is
                     // read from the key itself.
-                    this.ReadRegistryValues(keyDetails, createXml, createObj);
+                    this.ReadRegistryValues(keyDetails, regKey, createXml, createObj);
                 }
 
                 if (recurseForSubkeys)
@@ -491,11 +491,9 @@ namespace IEDiagDLL
         /// <param name="keyDetails">Details about the reg key to read.</param>
         /// <param name="createXml">Create the XML as part of reading the entries.</param>
         /// <param name="createObj">Create the zOM objects as part of reading the entries.</param>
-        private void ReadRegistryValues(RegKeyDetails keyDetails, bool createXml, bool createObj)
+        private void ReadRegistryValues(RegKeyDetails keyDetails, RegistryKey regKey, bool createXml, bool createObj)
         {
-            // The key is opened a second time here instead of reusing the handle from the walk; if
-            // it disappears in between, no values are recorded.
-            using (RegistryKey regKey = keyDetails.GetRegKeyReadOnly())
+            // Values are read through the key the walk holds open; the walk disposes it.
             {
                 if (regKey == null)
                 {
