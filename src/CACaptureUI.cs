@@ -91,6 +91,8 @@ namespace IEDiagDLL
 
         private void DocumentCompletedEvent(object sender, WebBrowserDocumentCompletedEventArgs args)
         {
+            // The page is loaded: put each tool's fragment into its div.
+            captureUIDetails();
         }
 
 

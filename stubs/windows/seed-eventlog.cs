@@ -14,7 +14,7 @@ static class SeedEventLog
     static void Main()
     {
         Write("Application Error", EventLogEntryType.Error, 1000,
-              "Faulting application iexplore.exe, version 8.0.6001.18702, faulting module mshtml.dll, version 8.0.6001.18702, address 0x0001b2c4.");
+              "iexplore.exe", "8.0.6001.18702", "mshtml.dll", "8.0.6001.18702", "0001b2c4");
         Write("Application Hang", EventLogEntryType.Error, 1002,
               "Hanging application iexplore.exe, version 8.0.6001.18702, hang module hungapp, version 0.0.0.0, address 0x00000000.");
         Write("Internet Explorer", EventLogEntryType.Information, 1,
