@@ -67,6 +67,11 @@ namespace IEDiagDLL
             public string sCacheEntryExpireTime;
         }
 
+        /// <summary>
+        /// The options GetFromWinINET reads and SetToWinINET writes, in the order of their fields.
+        /// </summary>
+        private static readonly int[] s_connectionOptions = { INTERNET_PER_CONN_FLAGS, INTERNET_PER_CONN_PROXY_SERVER, INTERNET_PER_CONN_PROXY_BYPASS, INTERNET_PER_CONN_AUTOCONFIG_URL, INTERNET_PER_CONN_AUTODISCOVERY_FLAGS };
+
         private string m_sConnectionName;
 
         public bool bAutoDetect;
@@ -92,7 +97,7 @@ namespace IEDiagDLL
         public bool GetFromWinINET()
         {
             object[] values;
-            if (!QueryOptions(new int[] { INTERNET_PER_CONN_FLAGS, INTERNET_PER_CONN_PROXY_SERVER, INTERNET_PER_CONN_PROXY_BYPASS, INTERNET_PER_CONN_AUTOCONFIG_URL, INTERNET_PER_CONN_AUTODISCOVERY_FLAGS }, out values))
+            if (!QueryOptions(s_connectionOptions, out values))
                 return false;
 
             int flags = (int)values[0];
@@ -133,7 +138,7 @@ namespace IEDiagDLL
             if (sFtpProxy != sHttpProxy || sHttpsProxy != sHttpProxy || sSocksProxy != sHttpProxy)
                 proxyServer = "ftp=" + sFtpProxy + ";http=" + sHttpProxy + ";https=" + sHttpsProxy + ";socks=" + sSocksProxy;
 
-            int[] options = new int[] { INTERNET_PER_CONN_FLAGS, INTERNET_PER_CONN_PROXY_SERVER, INTERNET_PER_CONN_PROXY_BYPASS, INTERNET_PER_CONN_AUTOCONFIG_URL, INTERNET_PER_CONN_AUTODISCOVERY_FLAGS };
+            int[] options = s_connectionOptions;
             object[] values = new object[] { flags, proxyServer, _sHostsThatBypass, _sScriptURL, _iDiscoveryFlags };
 
             INTERNET_PER_CONN_OPTION_LIST list = CreateList(options);
