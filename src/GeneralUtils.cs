@@ -33,8 +33,8 @@ namespace IEDiagDLL
 
             public void Stop()
             {
-                // Stop is called right after a timed WaitForExit, so lines the child writes after
-                // the wait returns are not captured.
+                // Stop is called once the child has exited and its output has been read to the end,
+                // or at the timeout, when lines the child writes later are not captured.
                 m_process.CancelOutputRead();
             }
 
@@ -293,8 +293,9 @@ namespace IEDiagDLL
                 else
                 {
                     // Waits with a finite timeout, after which the method returns a process that
-                    // may still be running along with the partial output captured so far.
-                    process.WaitForExit(timeout);
+                    // may still be running along with the partial output captured so far. Once the
+                    // child has exited, the untimed wait lets the asynchronous read finish.
+                    if (process.WaitForExit(timeout)) process.WaitForExit();
                 }
 
                 outputter.Stop();
@@ -385,7 +386,7 @@ namespace IEDiagDLL
                     // The waits run one after another, so the total delay can be up to timeout
                     // times the number of processes. For example, 3 processes with a 5000 ms
                     // timeout can take up to 15 s.
-                    p.WaitForExit(timeout);
+                    if (p.WaitForExit(timeout)) p.WaitForExit();
                 }
             }
 

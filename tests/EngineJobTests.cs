@@ -138,7 +138,9 @@ namespace IEDiag.Tests
                     Assert.NotNull(data.SelectSingleNode("SWPADInformation/WpadDiagnostics/FullDetection"));
                     Assert.Equal("proxied http://www.windowsupdate.com", data.SelectSingleNode("NetworkDiagnostics/WinInetDownload[@Proxy='Fixed']").InnerText);
                     Assert.Equal("WinINET download failed.", data.SelectSingleNode("NetworkDiagnostics/WinInetDownload[@Proxy='Default']").InnerText);
-                    Assert.NotNull(data.SelectSingleNode("NetworkDiagnostics/TcpGlobalParameters"));
+                    Assert.Contains("TCP Global Parameters", data.SelectSingleNode("NetworkDiagnostics/TcpGlobalParameters").InnerText);
+                    Assert.Contains("Operational mode", data.SelectSingleNode("NetworkDiagnostics/FirewallConfiguration").InnerText);
+                    Assert.Contains("Winsock Catalog", data.SelectSingleNode("NetworkDiagnostics/WinsockCatalog").InnerText);
                 }
                 finally
                 {
