@@ -155,9 +155,7 @@ namespace IEDiag.Tests
         {
             string cab = CommandLineTests.TempFile(".cab");
             CommandLineTests.Run("/quiet", "/dc", "Set-up", "/cab", "/out", cab);
-            Process gcab = Process.Start(new ProcessStartInfo("gcab", "-t \"" + cab + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            string listing = gcab.StandardOutput.ReadToEnd();
-            gcab.WaitForExit();
+            string listing = CaptureSessionTests.Output("gcab", "-t \"" + cab + "\"");
             Assert.Contains("IEDiag.xml", listing);
             Assert.Contains("ie8.log", listing);
             File.Delete(cab);
