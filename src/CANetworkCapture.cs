@@ -101,8 +101,8 @@ namespace IEDiagDLL
 
             if (objStream != null)
             {
-                TextReader tr = new StreamReader(objStream);
-                return tr.ReadToEnd();
+                using (TextReader tr = new StreamReader(objStream))
+                    return tr.ReadToEnd();
             }
             return null;
         }
@@ -114,9 +114,9 @@ namespace IEDiagDLL
         internal override bool CleanUp()
         {
             this.Answers = null;
-            // Empty the log
+            // Empty the log: this tool's own errors and the sub-captures' errors.
+            this.ErrorText = null;
             CaptureTool[] captures = new CaptureTool[] { m_netmonCapture, m_unifiedTrace, m_winietwCapture };
-            // Only the sub-captures' errors are cleared here. This tool's own ErrorText is kept.
             foreach (CaptureTool capToClear in captures)
             {
                 capToClear.ErrorText = null;

@@ -281,11 +281,12 @@ namespace IEDiagDLL
             OutputFromProcess outputter = new OutputFromProcess(process);
 
             process.Start();
-            // When fWaitForExit is false the asynchronous read is never started, so output comes
-            // back null and the redirected stdout is never drained.
+            // The asynchronous read drains the redirected stdout even when fWaitForExit is false,
+            // so a child that writes much never blocks on a full pipe; its output then comes back
+            // null.
+            outputter.Start();
             if (fWaitForExit)
             {
-                outputter.Start();
                 if (timeout < 0)
                 {
                     process.WaitForExit();

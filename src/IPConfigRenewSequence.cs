@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Diagnostics;
 
 namespace IEDiagDLL
@@ -30,8 +31,8 @@ namespace IEDiagDLL
             NetworkDiagnostics diags,
             List<NetworkSequence> failedSequences)
         {
-            // scan the DHCP server addresses of IPv4 adapters, looking for something other than
-            // the any, broadcast, loopback or none addresses.
+            // scan the IPv4 addresses assigned to each IPv4 adapter, looking for something other
+            // than the any, broadcast, loopback or none addresses.
             AddToLog("Checking for IPv4 adapters...");
             AddToLog();
 
@@ -44,7 +45,7 @@ namespace IEDiagDLL
 
             bool foundIPv4Adapter = false;
             bool foundProperIPv4Address = false;
-            IPAddressCollection addresses;
+            UnicastIPAddressInformationCollection addresses;
             foreach (NetworkInterface card in props.OperationalAdapters)
             {
                 // Adapters without IPv4 properties are skipped and do not count as IPv4 adapters.
@@ -53,13 +54,14 @@ namespace IEDiagDLL
                     foundIPv4Adapter = true;
                     AddToLog(card.Name + " is an IPv4 adapter, checking for a proper IPv4 address...");
 
-                    // The test uses DHCP server addresses, not the adapter's own addresses, so an
-                    // adapter with a static address and no DHCP server counts as lacking a proper
-                    // address.
-                    addresses = card.GetIPProperties().DhcpServerAddresses;
-                    foreach (IPAddress address in addresses)
+                    // The adapter's own addresses are tested, so a static address counts as well
+                    // as one that a DHCP server assigned.
+                    addresses = card.GetIPProperties().UnicastAddresses;
+                    foreach (UnicastIPAddressInformation unicastAddress in addresses)
                     {
-                        if (!address.Equals(IPAddress.Any)
+                        IPAddress address = unicastAddress.Address;
+                        if (address.AddressFamily == AddressFamily.InterNetwork
+                            && !address.Equals(IPAddress.Any)
                             && !address.Equals(IPAddress.Broadcast)
                             && !address.Equals(IPAddress.Loopback)
                             && !address.Equals(IPAddress.None))
@@ -124,6 +126,7 @@ namespace IEDiagDLL
                     AddToLog("Ipconfig.exe not found on this computer.");
                     return false;
                 }
+                p.Dispose();
 
                 if(output != null && output != "")
                 {

@@ -26,10 +26,10 @@ namespace IEDiagDLL
 
         private bool m_bReportedErrorFromRecordFrame;
         /// <summary>
-        /// The delegate is kept in a static field so the garbage collector does not collect it
-        /// while native code still holds the callback pointer. Each new instance replaces it.
+        /// Each instance keeps its own delegate, so the garbage collector does not collect it
+        /// while native code still holds the callback pointer of a capture that is running.
         /// </summary>
-        private static CaptureCallbackDelegate s_captureCallback;
+        private CaptureCallbackDelegate m_captureCallback;
 
         public NetmonCapture()
             : base()
@@ -37,7 +37,7 @@ namespace IEDiagDLL
             m_hCaptureEngine = IntPtr.Zero;
             m_hCaptureFile = IntPtr.Zero;
             m_bReportedErrorFromRecordFrame = false;
-            s_captureCallback = RecordFrame;
+            m_captureCallback = RecordFrame;
             this.m_fEnabled = false;
         }
 
@@ -93,7 +93,7 @@ namespace IEDiagDLL
             {
                 err = NetmonAPI.NmConfigAdapter(m_hCaptureEngine,
                     adapter,
-                    s_captureCallback,
+                    m_captureCallback,
                     m_hCaptureFile,
                     NmCaptureCallbackExitMode.DiscardRemainFrames);
                 if (err != ERROR_SUCCESS)

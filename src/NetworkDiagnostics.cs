@@ -85,6 +85,10 @@ namespace IEDiagDLL
             {
                 return null;
             }
+            finally
+            {
+                pingSender.Dispose();
+            }
         }
 
         /// <summary>
@@ -197,6 +201,7 @@ namespace IEDiagDLL
                      //netsh.exe not found
                      return "Netsh.exe not found.";
                  }
+                 process.Dispose();
             }
             catch (Exception ex)
             {
@@ -227,6 +232,7 @@ namespace IEDiagDLL
                     //netsh.exe not found
                     return "Netsh.exe not found.";
                 }
+                process.Dispose();
             }
             catch (Exception ex)
             {
@@ -254,6 +260,7 @@ namespace IEDiagDLL
                     //netsh.exe not found
                     return "Netsh.exe not found.";
                 }
+                process.Dispose();
             }
             catch (Exception ex)
             {

@@ -13,6 +13,7 @@ namespace IEDiagDLL
         private const Int32 MAX_PATH = 260;
         private const Int32 RAS_MaxEntryName = 256;
         private const Int32 RAS_MaxDeviceName = 128;
+        private const UInt32 ERROR_BUFFER_TOO_SMALL = 603;
 
         /// <summary>
         /// Layout must match the native RASCONN exactly; dwSize has to be set to the marshalled
@@ -106,7 +107,7 @@ namespace IEDiagDLL
         public static string[] GetConnectionNames()
         {
             // The first call passes a one-element buffer, which is enough to learn the entry
-            // count; when more entries exist it returns a nonzero code.
+            // count; when more entries exist it returns ERROR_BUFFER_TOO_SMALL.
             Int32 dwCB = Marshal.SizeOf(typeof(RASENTRYNAME));
             Int32 cEntries = 0;
 
@@ -115,9 +116,8 @@ namespace IEDiagDLL
 
             UInt32 dwRet = RasEnumEntries(IntPtr.Zero, IntPtr.Zero, rasentryname, ref dwCB, ref cEntries);            
 
-            // A nonzero result also covers the too-small-buffer case, so with two or more entries
-            // the method returns null here before the resize below runs.
-            if (dwRet != 0)
+            // A too-small buffer is expected with two or more entries; the resize below handles it.
+            if (dwRet != 0 && dwRet != ERROR_BUFFER_TOO_SMALL)
                 return null;
 
             // No entries gives null, not an empty array.

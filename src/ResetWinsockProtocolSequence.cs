@@ -164,6 +164,15 @@ namespace IEDiagDLL
                     AddToLog(GeneralUtils.InsertIndent("  ", stdOut));
                     AddToLog();
                 }
+                // A netsh still running at the timeout, or one that exits non-zero, has not reset
+                // the catalog.
+                bool fReset = netsh.HasExited && netsh.ExitCode == 0;
+                netsh.Dispose();
+                if (!fReset)
+                {
+                    AddToLog("Netsh.exe did not reset the Winsock protocol.");
+                    return false;
+                }
 
             }
             catch (Exception e)
@@ -185,10 +194,9 @@ namespace IEDiagDLL
         {
             foreach (string s in winsockErrorMessages)
             {
-                // This is an ordinal, case-sensitive substring test. The wording of
-                // winsockErrorMessages must match the logged text exactly, including case. A null
-                // log would throw here.
-                if (log.Contains(s))
+                // This is an ordinal substring test that ignores case, as the system writes the
+                // messages with a capital letter. A null log would throw here.
+                if (log.IndexOf(s, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }

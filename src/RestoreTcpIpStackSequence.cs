@@ -116,6 +116,15 @@ namespace IEDiagDLL
                     AddToLog();
                     AddToLog(GeneralUtils.InsertIndent("  ", tempLogFileText));
                 }
+                // A netsh still running at the timeout, or one that exits non-zero, has not reset
+                // the stack.
+                bool fReset = netsh.HasExited && netsh.ExitCode == 0;
+                netsh.Dispose();
+                if (!fReset)
+                {
+                    AddToLog("Netsh.exe did not reset the TCP/IP stack.");
+                    return false;
+                }
             }
             catch (Exception e)
             {

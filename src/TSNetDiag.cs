@@ -7,10 +7,10 @@ namespace IEDiagDLL
 {
     class TSNetDiag : TroubleShooter
     {
-        [DllImport("ndfapi.dll")]
+        [DllImport("ndfapi.dll", CharSet = CharSet.Unicode)]
         private static extern UInt32 NdfCreateWebIncidentEx(string url, bool useWinHTTP, string moduleName, out IntPtr handle);
 
-        [DllImport("ndfapi.dll")]
+        [DllImport("ndfapi.dll", CharSet = CharSet.Unicode)]
         private static extern UInt32 NdfCreateWebIncident(string url, out IntPtr handle);
 
         [DllImport("ndfapi.dll")]

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -127,16 +128,25 @@ namespace IEDiagDLL
 
         byte[] buffer = new byte[8 * 1024];
         int bytesRead;
+        bool fRead;
+        MemoryStream content = new MemoryStream();
 
         // The loop reads in 8 KB chunks and stops when a read fails or returns zero bytes, which
-        // marks the end of data.
-        while (WinINETDownload.InternetReadFile(hInternetFile, buffer, buffer.Length, out bytesRead))
+        // marks the end of data. The content is decoded whole, so no character is split between
+        // chunks, and a failed read is reported after it.
+        while (fRead = WinINETDownload.InternetReadFile(hInternetFile, buffer, buffer.Length, out bytesRead))
         {
             if (bytesRead == 0)
             {
                 break;
             }
-            sb.Append(Encoding.UTF8.GetString(buffer, 0, bytesRead));
+            content.Write(buffer, 0, bytesRead);
+        }
+        int InternetReadFileErrCode = Marshal.GetLastWin32Error();
+        sb.Append(Encoding.UTF8.GetString(content.ToArray()));
+        if (!fRead)
+        {
+            sb.AppendFormat("InternetReadFile failed. Error: {0}\r\n", Utilities.GetWin32ErrorMessage(InternetReadFileErrCode));
         }
         // The request handle is closed before the session handle it was opened from.
         InternetCloseHandle(hInternetFile);

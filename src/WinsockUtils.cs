@@ -111,8 +111,10 @@ namespace IEDiagDLL
             nNoChars *= wsaInfo.Length;
             nErrno = 0;
 
-            // On failure nEntries is -1, and the capacity passed to List below is then negative.
+            // On failure nEntries is -1, and the error code the call gave back is thrown.
             nEntries = WSCEnumProtocols(IntPtr.Zero, wsaInfo, ref nNoChars, out nErrno);
+            if (nEntries < 0)
+                throw new System.ComponentModel.Win32Exception(nErrno);
 
             List<WinsockProtocol> protocols = new List<WinsockProtocol>(nEntries);
             for (int i = 0; i < nEntries; i++)
