@@ -149,8 +149,12 @@ namespace IEDiagEXE
                 {
                     while (m_toolsRunning.Count > 0)
                     {
-                        // Dequeue here runs outside the lock, while LaunchTools enqueues under it.
-                        IEToolDetails tool = m_toolsRunning.Dequeue();
+                        // Dequeue takes the same lock LaunchTools enqueues under.
+                        IEToolDetails tool;
+                        lock (this)
+                        {
+                            tool = m_toolsRunning.Dequeue();
+                        }
                         if (ToolStarted != null)
                         {
                             ToolStarted(this, new ToolStartedEventArgs(tool));
@@ -163,9 +167,15 @@ namespace IEDiagEXE
                     }
                     // The queue is cleared and AllEnded is raised under the same lock LaunchTools
                     // takes. A LaunchTools call made during AllEnded handlers waits, and then
-                    // starts a fresh queue and signals.
+                    // starts a fresh queue and signals. Tools appended after the loop above saw
+                    // an empty queue are run first: the worker signals itself and goes on.
                     lock (this)
                     {
+                        if (m_toolsRunning.Count > 0)
+                        {
+                            m_resetEvent.Set();
+                            continue;
+                        }
                         m_toolsRunning = null;
                         if (AllEnded != null)
                         {
