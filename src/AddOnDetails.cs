@@ -262,6 +262,7 @@ namespace IEDiagDLL
                         regSettingsCU.Close();
                         return false;
                     }
+                    regFlagsKey.Close();
                 }
             }
             regSettingsCU.Close();
@@ -277,6 +278,7 @@ namespace IEDiagDLL
             if (regStats != null)
             {
                 m_regKeys.Add(new RegKeyDetails(regStats.Name, true));
+                regStats.Close();
                 hasBeenUsed = true;
             }
 
@@ -288,6 +290,7 @@ namespace IEDiagDLL
                 if (regStats != null)
                 {
                     m_regKeys.Add(new RegKeyDetails(regStats.Name, true));
+                    regStats.Close();
                     hasBeenUsed = true;
                 }
             }
@@ -302,6 +305,7 @@ namespace IEDiagDLL
             if (regPreApprovedComponents != null)
             {
                 m_regKeys.Add(new RegKeyDetails(regPreApprovedComponents.Name, true));
+                regPreApprovedComponents.Close();
                 return true;
             }
 
@@ -309,6 +313,7 @@ namespace IEDiagDLL
             if (regPreApprovedComponents != null)
             {
                 m_regKeys.Add(new RegKeyDetails(regPreApprovedComponents.Name, true));
+                regPreApprovedComponents.Close();
                 return true;
             }
             
@@ -323,6 +328,7 @@ namespace IEDiagDLL
             if (regCodeStore != null)
             {
                 m_regKeys.Add(new RegKeyDetails(regCodeStore.Name, true));
+                regCodeStore.Close();
                 return true;
             }
 
@@ -330,6 +336,7 @@ namespace IEDiagDLL
             if (regCodeStore != null)
             {
                 m_regKeys.Add(new RegKeyDetails(regCodeStore.Name, true));
+                regCodeStore.Close();
                 return true;
             }
             return false;
@@ -345,6 +352,8 @@ namespace IEDiagDLL
         {
             RegistryKey regCUCLSID = Registry.CurrentUser.OpenSubKey(RegistryUtils.GetClassesClsidKeyName(nArchitectureBitness) + @"\" + m_clsid);
             RegistryKey regLocalClsid = Registry.LocalMachine.OpenSubKey(RegistryUtils.GetClassesClsidKeyName(nArchitectureBitness) + @"\" + m_clsid);
+            if (regCUCLSID != null) regCUCLSID.Close();
+            if (regLocalClsid != null) regLocalClsid.Close();
             // The control is per-user only when the CLSID is registered under HKCU and not under
             // HKLM. Registration in both counts as machine-wide.
             if (regLocalClsid == null && regCUCLSID !=null)

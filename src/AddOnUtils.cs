@@ -126,6 +126,8 @@ namespace IEDiagDLL
                 nFlags |= 0x1;
                 addonKeyInExtSettings.SetValue("Flags", nFlags, RegistryValueKind.DWord);
             }
+            addonKeyInExtSettings.Close();
+            extSettingsKey.Close();
 
             addon.Enabled = false;
             return true;
@@ -161,7 +163,9 @@ namespace IEDiagDLL
             // Enabling removes the add-on's whole Ext\Settings subkey, which clears any Flags bits
             // stored there and not only the disabled bit. If no subkey exists, the method returns
             // false without changing anything.
+            addonKeyInExtSettings.Close();
             extSettingsKey.DeleteSubKey(strClsid);
+            extSettingsKey.Close();
 
             addon.Enabled = true;
             return true;
@@ -252,11 +256,11 @@ namespace IEDiagDLL
                     }
 
 
-                    // Insert into list and sort.
-                    if (suspectedAddons.Count > 0 &&
-                        (int)suspectedAddons[0].ProbabilityRanking < (int)suspectedAddon.ProbabilityRanking)
+                    // Insert into list and sort: before the first suspect with a lower ranking.
+                    int nInsertAt = suspectedAddons.FindIndex(s => (int)s.ProbabilityRanking < (int)suspectedAddon.ProbabilityRanking);
+                    if (nInsertAt >= 0)
                     {
-                        suspectedAddons.Insert(0, suspectedAddon);
+                        suspectedAddons.Insert(nInsertAt, suspectedAddon);
                     }
                     else
                     {
@@ -795,6 +799,7 @@ namespace IEDiagDLL
                 {
                     // The cast expects a DWORD; any other value kind here would throw.
                     int nFlag = (int) nodeStatsForClsid.GetValue("Flags", -1);
+                    nodeStatsForClsid.Close();
                     if (nFlag == 0)
                     {
                         return null;
@@ -848,6 +853,7 @@ namespace IEDiagDLL
                     }
                 }
             }
+            extStatsNode.Close();
 
             return listAddOns;
         }

@@ -54,9 +54,9 @@ namespace IEDiagDLL
                 try
                 {
                     // A missing value throws here, and the catch records it as Unknown with a null
-                    // value.
+                    // value. An expanding string is kept with its variable references.
                     m_valueKind = regKey.GetValueKind(m_valueName);
-                    m_value = regKey.GetValue(m_valueName, null);
+                    m_value = regKey.GetValue(m_valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 }
                 catch
                 {
@@ -78,8 +78,10 @@ namespace IEDiagDLL
                         regKey.SetValue(m_valueName, m_value, m_valueKind);
                     }
 
+                    // A failed write is passed on, so the restore reports it.
                     catch (Exception)
                     {
+                        throw;
                     }
                 }
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Microsoft.Win32;
 
 namespace IEDiagDLL
 {
@@ -89,9 +90,12 @@ namespace IEDiagDLL
             {
                 try
                 {
-                    // The false argument makes a value that is already missing a no-op rather than
-                    // an error.
-                    regKey.Key.RegKeyRoot.DeleteValue(regKey.ValueName, false);
+                    // The value is deleted from its own key below the hive. The false argument
+                    // makes a value that is already missing a no-op rather than an error.
+                    using (RegistryKey key = regKey.Key.GetRegKeyReadWrite())
+                    {
+                        key.DeleteValue(regKey.ValueName, false);
+                    }
 
                     if (verbose && lastKeyDeleted != regKey.Key.FullRegKeyName)
                     {

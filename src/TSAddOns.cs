@@ -74,6 +74,7 @@ namespace IEDiagDLL
             // Replaces the log with the dialog's log. A null Log would make GetXMLReport throw on
             // m_Log.Length.
             m_Log = tsAddOnsUI.Log;
+            tsAddOnsUI.Dispose();
 
             return true;
         }

@@ -526,6 +526,7 @@ namespace IEDiagDLL
             EventLog objLog = new EventLog("Application");
 
             m_evtLogEntries = m_EventLogUtils.GetEventLogEntries(objLog, true);
+            objLog.Dispose();
 
             // Returns the add-on count, not a suspect count; the caller ignores the result and
             // tests m_SuspectedaddOns instead.
