@@ -31,10 +31,9 @@ namespace IEDiagDLL
 
             if (objStream != null)
             {
-                // The reader is not disposed, so the resource stream stays open until it is
-                // garbage-collected.
-                TextReader tr = new StreamReader(objStream);
-                return tr.ReadToEnd();
+                // Disposing the reader closes the resource stream too.
+                using (TextReader tr = new StreamReader(objStream))
+                    return tr.ReadToEnd();
             }
             return null;
         }

@@ -169,7 +169,7 @@ namespace IEDiagDLL
                 {
                     proccesEvent.SetAttribute("ModificationTime", detail.EventTime.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
-                GeneralUtils.AddNodeAndTextToXml(xelement.OwnerDocument, proccesEvent, "ExecutablePath", detail.Process.CommandLine);
+                GeneralUtils.AddNodeAndTextToXml(xelement.OwnerDocument, proccesEvent, "ExecutablePath", detail.Process.ExecutablePath);
                 if (detail.IntegrityLevel != null)
                 {
                     GeneralUtils.AddNodeAndTextToXml(xelement.OwnerDocument, proccesEvent, "IntegrityLevel", detail.IntegrityLevel.Value);

@@ -313,7 +313,9 @@ namespace IEDiagDLL
                 return;
             }
 
-            string[] toolNames = arg.Split(';');
+            // Empty names, as after a trailing semicolon, are dropped; an empty pattern would
+            // match every tool.
+            string[] toolNames = arg.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 
             foreach(string toolName in toolNames)
             {

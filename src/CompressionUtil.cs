@@ -36,10 +36,12 @@ namespace IEDiagDLL
                 return false;
             }
 
+            FileStream fsIn = null;
+            FileStream fsOut = null;
             try
             {
 
-                FileStream fsIn = new FileStream(strInFilename, FileMode.Open, FileAccess.Read, FileShare.Read);
+                fsIn = new FileStream(strInFilename, FileMode.Open, FileAccess.Read, FileShare.Read);
                 if (fsIn == null)
                 {
                     return false;
@@ -58,7 +60,7 @@ namespace IEDiagDLL
                 fsIn.Close();
                 fsIn = null;
 
-                FileStream fsOut = new FileStream(strOutFilename, FileMode.Create, FileAccess.Write);
+                fsOut = new FileStream(strOutFilename, FileMode.Create, FileAccess.Write);
                 if (fsOut == null)
                 {
                     return false;
@@ -92,6 +94,15 @@ namespace IEDiagDLL
             }
             catch (IOException)
             {
+                // The streams still open are closed; closing may fail again, as on a full disk.
+                try
+                {
+                    if (fsIn != null) fsIn.Close();
+                    if (fsOut != null) fsOut.Close();
+                }
+                catch (IOException)
+                {
+                }
                 return false;
             }
 
@@ -164,8 +175,8 @@ namespace IEDiagDLL
                 ".Set UniqueFiles=\"OFF\"\r\n" +
                 ".Set Cabinet=on\r\n" +
                 ".Set MaxDiskSize=51200000\r\n" +
-                ".Set RptFileName={1}\r\n" +
-                ".Set InfFileName={2}\r\n" +
+                ".Set RptFileName=\"{1}\"\r\n" +
+                ".Set InfFileName=\"{2}\"\r\n" +
                 ".Set DiskDirectory1=\"{3}\"\r\n" +
                 "{4}";
 
@@ -188,7 +199,7 @@ namespace IEDiagDLL
                                    inputFilenames);
 
             FileInfo directiveFile = new FileInfo(Environment.ExpandEnvironmentVariables("%temp%\\iediag_makecab_directives.txt"));
-            FileStream s = directiveFile.Create();
+            using (FileStream s = directiveFile.Create())
             {
                 // Written as UTF-8 without a preamble, because Encoding.GetBytes never emits a
                 // BOM.

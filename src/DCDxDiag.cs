@@ -71,10 +71,11 @@ namespace IEDiagDLL
             }
 
             Process startedProcess = processes[0];
-            // If dxdiag is still running after the wait, the handle is released and the run counts
-            // as failed, so no partial file is read.
+            // If dxdiag is still running after the wait, it is ended, the handle is released and
+            // the run counts as failed, so no partial file is read.
             if (!startedProcess.HasExited)
             {
+                startedProcess.Kill();
                 startedProcess.Close();
                 string strError = @"DxDiag.exe /x did not exit in time.";
                 m_errors.Add(strError);

@@ -161,8 +161,8 @@ namespace IEDiagDLL
 
         internal override bool CleanUp()
         {
-            // Stops at the first file it cannot delete and returns false, so any later files stay
-            // in place.
+            // A file it cannot delete makes it return false, after it has tried the later files.
+            bool fDeleted = true;
             foreach (FileInfo file in m_externalFiles)
             {
                 try
@@ -171,11 +171,11 @@ namespace IEDiagDLL
                 }
                 catch (Exception)
                 {
-                    return false;
+                    fDeleted = false;
                 }
             }
 
-            return true;
+            return fDeleted;
         }
 
 

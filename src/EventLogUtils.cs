@@ -278,6 +278,7 @@ namespace IEDiagDLL
 
             if (!EventLog.Exists(evtLog.Log))
             {
+                evtLog.Dispose();
                 return false;
             }
 
@@ -285,6 +286,7 @@ namespace IEDiagDLL
 
             // Replaces the list. The Clear above affects only the old instance.
             m_ListOfEventLogEntries = GetEventLogEntries(evtLog, true );
+            evtLog.Dispose();
 
             foreach(EventLogEntryDetails curEventLogEntryDetails in m_ListOfEventLogEntries)
             {

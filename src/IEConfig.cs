@@ -169,9 +169,9 @@ namespace IEDiagDLL
                     }
                     else if (m_osInfo.Version.Minor == 2)
                     {
-                        // Version 5.2 on a 64-bit processor is always taken as 64-bit XP and never
-                        // reaches the R2 check.
-                        if (m_osInfo.Platform == PlatformID.Win32NT && m_ArchitectureBits == 64)
+                        // Version 5.2 on a 64-bit processor is 64-bit XP when it is a workstation;
+                        // servers go on to the R2 check.
+                        if (!IsServer() && m_ArchitectureBits == 64)
                         {
                             nSKU = SKU_WINDOWSXP64;
                         }
@@ -189,9 +189,9 @@ namespace IEDiagDLL
                 case 6:
                     if (m_osInfo.Version.Minor == 0)
                     {
-                        // Environment.OSVersion reports Win32NT on every NT system, so the server
-                        // SKUs in the 6.x branches are not reached by this test.
-                        if (m_osInfo.Platform == PlatformID.Win32NT)
+                        // Environment.OSVersion reports Win32NT on every NT system, so the product
+                        // type tells the server SKUs apart.
+                        if (!IsServer())
                         {
                             nSKU = SKU_WINDOWSVISTA;
                         }
@@ -202,7 +202,7 @@ namespace IEDiagDLL
                     }
                     else if (m_osInfo.Version.Minor == 1)
                     {
-                        if (m_osInfo.Platform == PlatformID.Win32NT)
+                        if (!IsServer())
                         {
                             nSKU = SKU_WINDOWS7;
                         }
@@ -220,6 +220,16 @@ namespace IEDiagDLL
             }
 
             return nSKU;
+        }
+
+        /// <summary>
+        /// True on a server edition: the product type Windows records is other than "WinNT", the
+        /// workstation one. A machine that records none counts as a workstation.
+        /// </summary>
+        static bool IsServer()
+        {
+            string productType = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\ProductOptions", "ProductType", null) as string;
+            return productType != null && !productType.Equals("WinNT", StringComparison.OrdinalIgnoreCase);
         }
     }
 }

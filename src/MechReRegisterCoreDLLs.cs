@@ -203,10 +203,10 @@ namespace IEDiagDLL
                 }
 
                 // WaitForExit is true only if the process ended within the timeout. SUCCEEDED
-                // means it exited in time; the exit code is not checked.
+                // means it exited in time with exit code 0.
                 if (process.WaitForExit(processTimeout))
                 {
-                    m_Log.AppendLine(regSvr32 + regSvr32Args + " SUCCEEDED");
+                    m_Log.AppendLine(regSvr32 + regSvr32Args + (process.ExitCode == 0 ? " SUCCEEDED" : " FAILED (Exit Code:" + process.ExitCode.ToString(CultureInfo.InvariantCulture) + ")"));
                 }
                 else
                 {
@@ -262,7 +262,7 @@ namespace IEDiagDLL
 
                     if (process.WaitForExit(processTimeout))
                     {
-                        m_Log.AppendLine(regSvr32 + regSvr32Args + " SUCCEEDED");
+                        m_Log.AppendLine(regSvr32 + regSvr32Args + (process.ExitCode == 0 ? " SUCCEEDED" : " FAILED (Exit Code:" + process.ExitCode.ToString(CultureInfo.InvariantCulture) + ")"));
                     }
                     else
                     {

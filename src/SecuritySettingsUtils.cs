@@ -186,9 +186,18 @@ namespace IEDiagDLL
                         }
                     }
                 }
-                // Unlike the ACL read above, a failure listing files is not caught here and ends
-                // the whole collection.
-                FileInfo[] fInfo = di.GetFiles();
+                // Like the ACL read above, a failure listing files is recorded and the folder's
+                // files are skipped.
+                FileInfo[] fInfo;
+                try
+                {
+                    fInfo = di.GetFiles();
+                }
+                catch (Exception e)
+                {
+                    _AccessControlException.Add(di.FullName, e);
+                    continue;
+                }
                 foreach (FileInfo fi in fInfo)
                 {
                     FileSecurity fSecurity;

@@ -20,6 +20,12 @@ namespace IEDiagDLL
         private static Dictionary<int, IEDiagLogType> s_mapSaveFormatsToLogTypes;
 
         /// <summary>
+        /// Message boxes read right to left only where the user interface culture does.
+        /// </summary>
+        private static readonly MessageBoxOptions s_messageBoxOptions = CultureInfo.CurrentUICulture.TextInfo.IsRightToLeft
+            ? MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading : 0;
+
+        /// <summary>
         /// Help prompt the user for a OK/Cancel response and return true if the 
         /// user chose OK.
         /// </summary>
@@ -31,7 +37,7 @@ namespace IEDiagDLL
             DialogResult whatToDo = MessageBox.Show(message,
                 "IEDiag", MessageBoxButtons.OKCancel,
                 MessageBoxIcon.None, MessageBoxDefaultButton.Button1,
-                MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
+                s_messageBoxOptions);
 
             return whatToDo == DialogResult.OK;
         }
@@ -48,7 +54,7 @@ namespace IEDiagDLL
             DialogResult whatToDo = MessageBox.Show(question,
                 "IEDiag", MessageBoxButtons.YesNo,
                 MessageBoxIcon.None, MessageBoxDefaultButton.Button1,
-                MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
+                s_messageBoxOptions);
 
             return whatToDo == DialogResult.Yes;
         }
@@ -63,7 +69,7 @@ namespace IEDiagDLL
             MessageBox.Show(message,
                 "IEDiag", MessageBoxButtons.OK,
                 MessageBoxIcon.None, MessageBoxDefaultButton.Button1,
-                MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
+                s_messageBoxOptions);
         }
 
 
