@@ -152,8 +152,21 @@ namespace IEDiag.Tests
         [Fact]
         public void CabPackageHoldsTheReportAndTheToolsFiles()
         {
+            // %temp% has a space in it, as under a profile whose name has one.
+            string temp = Environment.GetEnvironmentVariable("temp");
+            string spacedTemp = CommandLineTests.TempFile(" temp");
+            Directory.CreateDirectory(spacedTemp);
+            Environment.SetEnvironmentVariable("temp", spacedTemp);
             string cab = CommandLineTests.TempFile(".cab");
-            CommandLineTests.Run("/quiet", "/dc", "Set-up", "/cab", "/out", cab);
+            try
+            {
+                CommandLineTests.Run("/quiet", "/dc", "Set-up", "/cab", "/out", cab);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("temp", temp);
+                Directory.Delete(spacedTemp, true);
+            }
             string listing = CaptureSessionTests.Output("gcab", "-t \"" + cab + "\"");
             Assert.Contains("IEDiag.xml", listing);
             Assert.Contains("ie8.log", listing);

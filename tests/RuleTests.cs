@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Xml;
 using IEDiagDLL;
 using Xunit;
@@ -7,7 +8,7 @@ namespace IEDiag.Tests
 {
     /// <summary>
     /// Rules the jobs rest on: the connection settings written and read back through WinINET,
-    /// and the Process Logger's report sections.
+    /// the launching of the Windows programs, and the Process Logger's report sections.
     /// </summary>
     public class RuleTests
     {
@@ -33,6 +34,13 @@ namespace IEDiag.Tests
             Assert.Equal("other:1080", read.sSocksProxy);
             Assert.Equal("<local>", read._sHostsThatBypass);
             Assert.Equal("ftp=other:1080;http=web:8080;https=other:1080;socks=other:1080", read.GetUsersProxySettings().sSocksProxy);
+        }
+
+        [Fact]
+        public void ProcessStartedWithoutWaitingIsNotBlockedByItsOutput()
+        {
+            Process child = GeneralUtils.LaunchProcess("sh", "-c \"seq 300000\"", -1, false);
+            Assert.True(child.WaitForExit(30000));
         }
 
         [Fact]

@@ -19,7 +19,7 @@ namespace IEDiag.Tests
         /// Answers the modal dialogs as a user would: the save dialog gets the file name and Save,
         /// a message box gets OK, counted in messageBoxes. Dispose the timer to stop.
         /// </summary>
-        private static Timer AnswerDialogs(string fileName, List<Form> messageBoxes)
+        internal static Timer AnswerDialogs(string fileName, List<Form> messageBoxes)
         {
             Timer timer = new Timer();
             timer.Interval = 100;
@@ -88,6 +88,41 @@ namespace IEDiag.Tests
             File.Delete(file);
             Assert.Equal(2, report.SelectNodes("/IEDiag/Engine/ToolsRun/Tool").Count);
             Assert.NotNull(report.SelectSingleNode("/IEDiag/DataCollectors/DataCollector[@Name='Security Settings']"));
+        }
+
+        [Fact]
+        public void LauncherRunsToolsAddedAsItsQueueEmpties()
+        {
+            IEDiagEngine engine = new IEDiagEngine();
+            engine.Initialize();
+            List<IEToolDetails> collectors = engine.GetDataCollectors().Cast<IEToolDetails>().ToList();
+            IEToolDetails first = collectors.Single(c => c.Name == "Registry Settings");
+            IEToolDetails second = collectors.Single(c => c.Name == "Set-up Information");
+            AsynchronousToolLauncher launcher = new AsynchronousToolLauncher(engine);
+            List<string> ended = new List<string>();
+            System.Threading.ManualResetEvent firstEnded = new System.Threading.ManualResetEvent(false);
+            System.Threading.ManualResetEvent queueLocked = new System.Threading.ManualResetEvent(false);
+            launcher.ToolEnded += delegate(object sender, AsynchronousToolLauncher.ToolEndedEventArgs e)
+            {
+                lock (ended)
+                    ended.Add(e.Tool.Name);
+                firstEnded.Set();
+                queueLocked.WaitOne();
+            };
+
+            // The second tool is added while the worker, done with the first, waits for the queue.
+            launcher.LaunchTools(new IEToolDetails[] { first });
+            Assert.True(firstEnded.WaitOne(60000));
+            lock (launcher)
+            {
+                queueLocked.Set();
+                System.Threading.Thread.Sleep(500);
+                launcher.LaunchTools(new IEToolDetails[] { second });
+            }
+            DateTime deadline = DateTime.Now.AddSeconds(30);
+            while (ended.Count < 2 && DateTime.Now < deadline)
+                System.Threading.Thread.Sleep(50);
+            Assert.Equal(new string[] { first.Name, second.Name }, ended);
         }
 
         [Fact]
