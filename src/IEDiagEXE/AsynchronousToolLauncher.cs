@@ -168,7 +168,7 @@ namespace IEDiagEXE
                     // The queue is cleared and AllEnded is raised under the same lock LaunchTools
                     // takes. A LaunchTools call made during AllEnded handlers waits, and then
                     // starts a fresh queue and signals. Tools appended after the loop above saw
-                    // an empty queue are run first: the worker signals itself and goes on.
+                    // an empty queue are not dropped: the worker signals itself and runs them.
                     lock (this)
                     {
                         if (m_toolsRunning.Count > 0)
