@@ -1,16 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Net.Sockets;
-using System.Management;
-using System.Windows.Forms;
-using System.Security.Cryptography.X509Certificates;
-using System.Collections;
-using System.Security.Permissions;
-using Microsoft.Win32;
-
-using WMI.Win32;
-using Microsoft.Protocols.TestTools.Netmon.API;
 
 namespace IEDiagDLL
 {
@@ -139,7 +128,7 @@ namespace IEDiagDLL
         /// DispId -4 is the standard DISPID_NEWENUM used for enumeration.
         /// </summary>
         [DispId(-4)]
-        new void GetEnumerator([MarshalAs(UnmanagedType.IUnknown)] out object ppEnumVar);
+        void GetEnumerator([MarshalAs(UnmanagedType.IUnknown)] out object ppEnumVar);
 
         /// <summary>
         /// Next fetches up to celt items; pceltFetched reports how many arrived, and zero means the
