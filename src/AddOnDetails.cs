@@ -22,7 +22,7 @@ namespace IEDiagDLL
         // Did populate the details for this control. 
         private bool m_populated;
         // Is it registered as a Browser Helper Object or ActiveX?
-        private bool m_fRegisterdAsAddOn;
+        private bool m_fRegisteredAsAddOn;
         // CLSID of the add-on.
         private string m_clsid;
         // Add-on GUID (different than CLSID if the add-on is wrapped.
@@ -71,8 +71,8 @@ namespace IEDiagDLL
 
         public bool IsRegisteredAsAddOn
         {
-            get { return m_fRegisterdAsAddOn; }
-            set { m_fRegisterdAsAddOn = value; }
+            get { return m_fRegisteredAsAddOn; }
+            set { m_fRegisteredAsAddOn = value; }
         }
         public string Clsid
         {
@@ -175,7 +175,7 @@ namespace IEDiagDLL
         {
             m_IsValid = false;
             m_populated = false;
-            m_fRegisterdAsAddOn = false;
+            m_fRegisteredAsAddOn = false;
             m_clsid = "";
             m_AddOnGUID = "";
             m_name = "";
@@ -297,7 +297,7 @@ namespace IEDiagDLL
             return hasBeenUsed;
         }
 
-        public bool AddOnRunsWithoutPermision(int nArchitectureBitness)
+        public bool AddOnRunsWithoutPermission(int nArchitectureBitness)
         {
             // This looks under the HKLM PreApproved list for the given bitness. The CLSID is tried
             // first, then the GUID, and the first hit is queued for dumping.
@@ -556,7 +556,7 @@ namespace IEDiagDLL
                 // Does the default installation allow this add-on to on without
                 // any user permission?
                 //
-                if (AddOnRunsWithoutPermision( ArchitectureBitness))
+                if (AddOnRunsWithoutPermission( ArchitectureBitness))
                 {
                     m_Usages.Add(AddOnUtils.UsageTypes[AddOnUtils.USAGE_TYPES.RunsWithoutPermission]
                     );

@@ -426,13 +426,13 @@ namespace IEDiagDLL
             List<AddOnDetails> listAddOns = new List<AddOnDetails>();
 
             string strRegKeyName = RegistryUtils.GetExtensionsRegKeyName(nArchitectureBitness);
-            List<RegistryKey> gkExtensions = new List<RegistryKey>();
+            List<RegistryKey> extensionKeys = new List<RegistryKey>();
             // Machine-wide entries are read first and per-user entries second. The same add-on
             // registered in both places shows up twice.
-            gkExtensions.Add(Registry.LocalMachine.OpenSubKey(strRegKeyName));
-            gkExtensions.Add(Registry.CurrentUser.OpenSubKey(strRegKeyName));
+            extensionKeys.Add(Registry.LocalMachine.OpenSubKey(strRegKeyName));
+            extensionKeys.Add(Registry.CurrentUser.OpenSubKey(strRegKeyName));
 
-            foreach (RegistryKey registryKey in gkExtensions)
+            foreach (RegistryKey registryKey in extensionKeys)
             {
                 if (registryKey != null)
                 {
@@ -481,11 +481,11 @@ namespace IEDiagDLL
             List<AddOnDetails> listAddOns = new List<AddOnDetails>();
 
             string strRegKeyName = RegistryUtils.GetBHORegKeyName(nArchitectureBitness);
-            List<RegistryKey> gkBho = new List<RegistryKey>();
-            gkBho.Add (Registry.LocalMachine.OpenSubKey(strRegKeyName));
-            gkBho.Add (Registry.CurrentUser.OpenSubKey(strRegKeyName));
+            List<RegistryKey> bhoKeys = new List<RegistryKey>();
+            bhoKeys.Add (Registry.LocalMachine.OpenSubKey(strRegKeyName));
+            bhoKeys.Add (Registry.CurrentUser.OpenSubKey(strRegKeyName));
 
-            foreach (RegistryKey registryKey in gkBho)
+            foreach (RegistryKey registryKey in bhoKeys)
             {
                 if (registryKey != null)
                 {
@@ -535,11 +535,11 @@ namespace IEDiagDLL
             List<AddOnDetails> listAddOns = new List<AddOnDetails>();
 
             string strRegKeyName = RegistryUtils.GetToolbarRegKeyName(nArchitectureBitness);
-            List<RegistryKey> gkToolbars = new List<RegistryKey>();
-            gkToolbars.Add(Registry.LocalMachine.OpenSubKey(strRegKeyName));
-            gkToolbars.Add(Registry.CurrentUser.OpenSubKey(strRegKeyName));
+            List<RegistryKey> toolbarKeys = new List<RegistryKey>();
+            toolbarKeys.Add(Registry.LocalMachine.OpenSubKey(strRegKeyName));
+            toolbarKeys.Add(Registry.CurrentUser.OpenSubKey(strRegKeyName));
 
-            foreach (RegistryKey registryKey in gkToolbars)
+            foreach (RegistryKey registryKey in toolbarKeys)
             {
                 if (registryKey != null)
                 {
@@ -589,7 +589,7 @@ namespace IEDiagDLL
         {
             List<AddOnDetails> listAddOns = new List<AddOnDetails>();
 
-            string strRegKeyName = RegistryUtils.GetDistrubutionUnitsRegKeyName(nArchitectureBitness);
+            string strRegKeyName = RegistryUtils.GetDistributionUnitsRegKeyName(nArchitectureBitness);
             // Downloaded controls are read only from the machine-wide hive.
             RegistryKey activeXNode = Registry.LocalMachine.OpenSubKey(strRegKeyName);
             if (activeXNode == null)
@@ -644,11 +644,11 @@ namespace IEDiagDLL
             List<AddOnDetails> listAddOns = new List<AddOnDetails>();
 
             string strRegKeyName = RegistryUtils.GetExplorerBarsRegKeyName(nArchitectureBitness);
-            List<RegistryKey> gkBars = new List<RegistryKey>();
-            gkBars.Add(Registry.LocalMachine.OpenSubKey(strRegKeyName));
-            gkBars.Add(Registry.CurrentUser.OpenSubKey(strRegKeyName));
+            List<RegistryKey> explorerBarKeys = new List<RegistryKey>();
+            explorerBarKeys.Add(Registry.LocalMachine.OpenSubKey(strRegKeyName));
+            explorerBarKeys.Add(Registry.CurrentUser.OpenSubKey(strRegKeyName));
 
-            foreach (RegistryKey registryKey in gkBars)
+            foreach (RegistryKey registryKey in explorerBarKeys)
             {
                 if (registryKey != null)
                 {
@@ -944,7 +944,7 @@ namespace IEDiagDLL
                 }
             }
 
-            using (RegistryKey regDistributionUnitsSubKey = Registry.LocalMachine.OpenSubKey(RegistryUtils.GetDistrubutionUnitsRegKeyName(nArchitectureBitness) + @"\" + strClsid))
+            using (RegistryKey regDistributionUnitsSubKey = Registry.LocalMachine.OpenSubKey(RegistryUtils.GetDistributionUnitsRegKeyName(nArchitectureBitness) + @"\" + strClsid))
             {
                 if (regDistributionUnitsSubKey != null)
                 {
@@ -1037,10 +1037,10 @@ namespace IEDiagDLL
 
 
             // Add the add-on information to the xml log.
-            XmlNode importedChild1 = m_xmlDoc.ImportNode(addon.RegistryDumpAsXml.DocumentElement, true);
-            XmlNode importedChild2 = m_xmlDoc.ImportNode(addon.FileInformationAsXml.DocumentElement, true);
-            addOnNode.AppendChild(importedChild1);
-            addOnNode.AppendChild(importedChild2);
+            XmlNode importedRegistryDump = m_xmlDoc.ImportNode(addon.RegistryDumpAsXml.DocumentElement, true);
+            XmlNode importedFileInformation = m_xmlDoc.ImportNode(addon.FileInformationAsXml.DocumentElement, true);
+            addOnNode.AppendChild(importedRegistryDump);
+            addOnNode.AppendChild(importedFileInformation);
 
             m_xmlDoc.DocumentElement.AppendChild(addOnNode);
         }

@@ -42,9 +42,9 @@ namespace IEDiagDLL
         {
             // GetCallingAssembly returns the assembly that called this method, so the resource
             // must be embedded in the assembly that calls LoadPageFromResource.
-            Assembly assmbly = Assembly.GetCallingAssembly();
+            Assembly assembly = Assembly.GetCallingAssembly();
 
-            Stream objStream = assmbly.GetManifestResourceStream(strResourceName);
+            Stream objStream = assembly.GetManifestResourceStream(strResourceName);
 
             // If the resource is missing, nothing is loaded and the browser stays blank, with no
             // error raised.
@@ -101,7 +101,7 @@ namespace IEDiagDLL
         #region Call Back For Javascript
 
 
-        // Javacript callback for Start button on UI
+        // JavaScript callback for Start button on UI
         public bool QuestionsPageStartButtonOnClick()
         {
             this.Cursor = Cursors.WaitCursor;
@@ -110,7 +110,7 @@ namespace IEDiagDLL
             return true;
         }
 
-        // Javacript callback for Stop button on UI
+        // JavaScript callback for Stop button on UI
         public bool QuestionsPageStopButtonOnClick()
         {
             this.Cursor = Cursors.WaitCursor;
@@ -119,7 +119,7 @@ namespace IEDiagDLL
             return true;
         }
 
-        // Javacript callback for Done button on UI
+        // JavaScript callback for Done button on UI
         public void QuestionsPageDoneButtonOnClick()
         {
             HtmlElement Answers;

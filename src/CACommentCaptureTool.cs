@@ -25,9 +25,9 @@ namespace IEDiagDLL
         {
             // GetCallingAssembly makes resource lookup depend on the caller's assembly, not on the
             // assembly that declares this class.
-            Assembly assmbly = Assembly.GetCallingAssembly();
+            Assembly assembly = Assembly.GetCallingAssembly();
 
-            Stream objStream = assmbly.GetManifestResourceStream("IEDiagDLL.CaptureTool.CommentCaptureToolResources.Questions.html");
+            Stream objStream = assembly.GetManifestResourceStream("IEDiagDLL.CaptureTool.CommentCaptureToolResources.Questions.html");
 
             if (objStream != null)
             {

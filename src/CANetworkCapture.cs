@@ -43,7 +43,7 @@ namespace IEDiagDLL
             this.Answers = null;
 
             m_netmonCapture = new NetmonCapture();
-            m_winietwCapture = new WininetEtwCapture();
+            m_wininetEtwCapture = new WininetEtwCapture();
             m_unifiedTrace = new UnifiedTracing();
         }
 
@@ -96,8 +96,8 @@ namespace IEDiagDLL
 
         internal override String getHTMLfragment()
         {
-            Assembly assmbly = Assembly.GetCallingAssembly();
-            Stream objStream = assmbly.GetManifestResourceStream("IEDiagDLL.CaptureTool.NetworkCaptureResources.Questions.html");
+            Assembly assembly = Assembly.GetCallingAssembly();
+            Stream objStream = assembly.GetManifestResourceStream("IEDiagDLL.CaptureTool.NetworkCaptureResources.Questions.html");
 
             if (objStream != null)
             {
@@ -116,7 +116,7 @@ namespace IEDiagDLL
             this.Answers = null;
             // Empty the log: this tool's own errors and the sub-captures' errors.
             this.ErrorText = null;
-            CaptureTool[] captures = new CaptureTool[] { m_netmonCapture, m_unifiedTrace, m_winietwCapture };
+            CaptureTool[] captures = new CaptureTool[] { m_netmonCapture, m_unifiedTrace, m_wininetEtwCapture };
             foreach (CaptureTool capToClear in captures)
             {
                 capToClear.ErrorText = null;
@@ -170,7 +170,7 @@ namespace IEDiagDLL
                 // in front of it, even when it is the first piece.
                 String logSection = this.ErrorText;
 
-                CaptureTool[] captures = new CaptureTool[] { m_netmonCapture, m_unifiedTrace, m_winietwCapture };
+                CaptureTool[] captures = new CaptureTool[] { m_netmonCapture, m_unifiedTrace, m_wininetEtwCapture };
 
                 String textFromCapture;
                 foreach (CaptureTool capToClear in captures)
@@ -196,7 +196,7 @@ namespace IEDiagDLL
         private bool m_fCaptureInProgress;
 
         NetmonCapture m_netmonCapture;
-        WininetEtwCapture m_winietwCapture;
+        WininetEtwCapture m_wininetEtwCapture;
         UnifiedTracing m_unifiedTrace;
 
         public void StartCapture()
@@ -206,7 +206,7 @@ namespace IEDiagDLL
                 // Clears files from any previous run before new ones are added.
                 this.m_externalFiles.Clear();
 
-                bool unifTracingSucceded = false;
+                bool unifiedTracingSucceeded = false;
 
                 // first we try the win7 unified tracing to see that a tracing framework is available on the machine
                 // that way we don't have to figure the OS version running. If its Windows 7, it will successfully run.
@@ -215,14 +215,14 @@ namespace IEDiagDLL
                     // Unified tracing is tried first. Only when it fails are Netmon and WinInet
                     // ETW started. When it succeeds they are never started, and their StopTool
                     // calls later return false.
-                    unifTracingSucceded = m_unifiedTrace.StartTool();
+                    unifiedTracingSucceeded = m_unifiedTrace.StartTool();
                 }
                 catch (Exception e)
                 {
                     this.AddErrorText(e);
                 }
 
-                if (!unifTracingSucceded)
+                if (!unifiedTracingSucceeded)
                 {
                     //Now try Netmon - which will work on Vista
                     try
@@ -238,7 +238,7 @@ namespace IEDiagDLL
                     //Now the WinEtw tracing on WinInet - this works from XP onwards
                     try
                     {
-                        m_winietwCapture.StartTool();
+                        m_wininetEtwCapture.StartTool();
                     }
                     catch (Exception e)
                     {
@@ -289,9 +289,9 @@ namespace IEDiagDLL
                 //Now WinEtw stuff on WinInet
                 try
                 {
-                    if (m_winietwCapture.StopTool())
+                    if (m_wininetEtwCapture.StopTool())
                     {
-                        m_externalFiles.AddRange(m_winietwCapture.ExternalFiles);
+                        m_externalFiles.AddRange(m_wininetEtwCapture.ExternalFiles);
                     }
                 }
                 catch (Exception e)

@@ -154,31 +154,31 @@ namespace IEDiagDLL
             {
                 // The element name is the event's Operation string, so Operation must be a valid
                 // XML name.
-                XmlElement proccesEvent = xelement.OwnerDocument.CreateElement(detail.Operation);
-                proccesEvent.SetAttribute("ProcessName", detail.Process.Name);
-                proccesEvent.SetAttribute("PID", detail.Process.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                proccesEvent.SetAttribute("ParentPID", detail.Process.ParentProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                XmlElement processEvent = xelement.OwnerDocument.CreateElement(detail.Operation);
+                processEvent.SetAttribute("ProcessName", detail.Process.Name);
+                processEvent.SetAttribute("PID", detail.Process.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                processEvent.SetAttribute("ParentPID", detail.Process.ParentProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 // Times use the invariant culture here, unlike the root attributes written in
                 // Stop.
-                proccesEvent.SetAttribute("CreationTime", detail.CreationTime.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                processEvent.SetAttribute("CreationTime", detail.CreationTime.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 if (detail.Operation.Equals("ProcessDeletion"))
                 {
-                    proccesEvent.SetAttribute("DeletionTime", detail.EventTime.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    processEvent.SetAttribute("DeletionTime", detail.EventTime.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
                 else if (detail.Operation.Equals("ProcessModification"))
                 {
-                    proccesEvent.SetAttribute("ModificationTime", detail.EventTime.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    processEvent.SetAttribute("ModificationTime", detail.EventTime.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
-                GeneralUtils.AddNodeAndTextToXml(xelement.OwnerDocument, proccesEvent, "ExecutablePath", detail.Process.ExecutablePath);
+                GeneralUtils.AddNodeAndTextToXml(xelement.OwnerDocument, processEvent, "ExecutablePath", detail.Process.ExecutablePath);
                 if (detail.IntegrityLevel != null)
                 {
-                    GeneralUtils.AddNodeAndTextToXml(xelement.OwnerDocument, proccesEvent, "IntegrityLevel", detail.IntegrityLevel.Value);
+                    GeneralUtils.AddNodeAndTextToXml(xelement.OwnerDocument, processEvent, "IntegrityLevel", detail.IntegrityLevel.Value);
                 }
                 if (detail.WindowTitle != string.Empty)
                 {
-                    GeneralUtils.AddNodeAndTextToXml(xelement.OwnerDocument, proccesEvent, "WindowTitle", detail.WindowTitle);
+                    GeneralUtils.AddNodeAndTextToXml(xelement.OwnerDocument, processEvent, "WindowTitle", detail.WindowTitle);
                 }
-                xelement.AppendChild(proccesEvent);
+                xelement.AppendChild(processEvent);
 
                 // Duplicates are found by lower-case invariant comparison, so two paths that
                 // differ only in case produce one File entry.

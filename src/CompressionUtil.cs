@@ -51,8 +51,8 @@ namespace IEDiagDLL
                 byte[] bIn = new byte[fsIn.Length];
 
 
-                int irealInLength = fsIn.Read(bIn, 0, bIn.Length);
-                if (irealInLength != bIn.Length)
+                int bytesRead = fsIn.Read(bIn, 0, bIn.Length);
+                if (bytesRead != bIn.Length)
                 {
                     fsIn.Close();
                     return false;

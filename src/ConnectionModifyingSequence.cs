@@ -146,7 +146,7 @@ namespace IEDiagDLL
         /// <param name="fixedProxy">If proxyType isn't NetworkProxyType.Fixed, this should be null. Otherwise,
         /// this should point to the fixed HTTP, FTP, HTTPS, and Sock proxies.</param>
         /// <returns>False if a fixed proxy was requested without a proxy string, true otherwise.</returns>
-        protected bool SetConnectoidProxyConfiguation(
+        protected bool SetConnectoidProxyConfiguration(
             WinINETProxyInfo connectoidConfig,
             NetworkProxyType proxyType,
             string fixedProxy)

@@ -136,7 +136,7 @@ namespace IEDiagDLL
             XmlNode thisFileListNode;   // XMLNode that holds the given file name and its' corresponding attributes.
             string strFileName;         // Holds the value of the attribute, "Name", for the XMLNode above.
             // This is the name of the file, in path\\filename format.
-            int iMaxFileNameLenght = 0; // Used to store the length of the longest file name.
+            int iMaxFileNameLength = 0; // Used to store the length of the longest file name.
             // Used to format/indent all the Attributes under each File.
             int iPad;                   // Used to store the value of the difference, in file name length and the longest file name length.
             string strIndent;           // Used to indent all the Attribute names under the file name.
@@ -174,7 +174,7 @@ namespace IEDiagDLL
 
                 // The indent value will be set to the length of th elongest attribute name.
 
-                if (iMaxFileNameLenght == 0)
+                if (iMaxFileNameLength == 0)
                 {
                     // The column width is measured only on the first file that has attributes and
                     // is then reused for every file. A longer key found in a later file simply
@@ -183,9 +183,9 @@ namespace IEDiagDLL
                     {
                         string strFileAttribute = fileAttributeNode.Attributes["Name"].Value;
 
-                        if (strFileAttribute.Length > iMaxFileNameLenght)
+                        if (strFileAttribute.Length > iMaxFileNameLength)
                         {
-                            iMaxFileNameLenght = strFileAttribute.Length;
+                            iMaxFileNameLength = strFileAttribute.Length;
                         }
                     }
 
@@ -200,11 +200,11 @@ namespace IEDiagDLL
                     xmlOutput.Append("  " + strSingleAttribute);
 
                     // Determine the number of spaces to indent the attribute values.
-                    if (strSingleAttribute.Length < iMaxFileNameLenght)
+                    if (strSingleAttribute.Length < iMaxFileNameLength)
                     {
                         // Example: with a width of 18, "FileName" (8 characters) gets 10 spaces,
                         // so all the " = " signs line up.
-                        iPad = iMaxFileNameLenght - strSingleAttribute.Length;
+                        iPad = iMaxFileNameLength - strSingleAttribute.Length;
 
                         strIndent = "";
 

@@ -579,8 +579,8 @@ namespace IEDiagDLL
                     {
                         // Importing is required because a node cannot be appended to a different
                         // document.
-                        XmlNode element2 = doc.ImportNode(toolDoc.DocumentElement, true);
-                        elemSection.AppendChild(element2);
+                        XmlNode importedSection = doc.ImportNode(toolDoc.DocumentElement, true);
+                        elemSection.AppendChild(importedSection);
                         element.AppendChild(elemSection);
                         fAdded = true;
                     }

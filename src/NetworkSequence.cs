@@ -29,7 +29,7 @@ namespace IEDiagDLL
         /// Stays false unless the setter runs; only then does Run prompt before acting and alert
         /// with the success or failure message afterwards.
         /// </summary>
-        private bool m_requriesUserConfirmation;
+        private bool m_requiresUserConfirmation;
         /// <summary>
         /// The message to PromptOKCancel if CheckSymptomsBeforeActions() returns true.
         /// </summary>
@@ -101,7 +101,7 @@ namespace IEDiagDLL
 
         protected bool RequiresUserConfirmation
         {
-            get { return m_requriesUserConfirmation; }
+            get { return m_requiresUserConfirmation; }
             // The setter demands all three messages, whatever the new value, so a derived
             // constructor must assign them before setting this; otherwise it throws during
             // construction.
@@ -127,7 +127,7 @@ namespace IEDiagDLL
 
                 // The checks above also run when setting false, so even turning confirmation off
                 // requires the messages to be set.
-                m_requriesUserConfirmation = value;
+                m_requiresUserConfirmation = value;
             }
         }
 
@@ -142,7 +142,7 @@ namespace IEDiagDLL
             m_log = new StringBuilder();
             // Written directly to the field, so the message checks in the setter are not applied
             // here.
-            m_requriesUserConfirmation = false;
+            m_requiresUserConfirmation = false;
         }
 
         /// <summary>
@@ -200,7 +200,7 @@ namespace IEDiagDLL
             bool userConfirmed;
             // Without confirmation the actions run straight away, and no alert is shown for any
             // outcome.
-            if (m_requriesUserConfirmation)
+            if (m_requiresUserConfirmation)
             {
                 m_log.AppendLine("Symptoms present. Prompting for user confirmation...");
                 userConfirmed = UserInteractionUtils.PromptOKCancel(m_confirmationMessage);
@@ -234,7 +234,7 @@ namespace IEDiagDLL
                     m_log.AppendLine();
                     m_log.AppendLine("There was an error while performing actions.");
 
-                    if (m_requriesUserConfirmation)
+                    if (m_requiresUserConfirmation)
                     {
                         UserInteractionUtils.Alert(m_failureMessage);
                     }
@@ -248,7 +248,7 @@ namespace IEDiagDLL
                 m_log.AppendLine("Exception thrown while performing actions:");
                 m_log.AppendLine(e.ToString());
 
-                if (m_requriesUserConfirmation)
+                if (m_requiresUserConfirmation)
                 {
                     UserInteractionUtils.Alert(m_failureMessage);
                 }
@@ -273,7 +273,7 @@ namespace IEDiagDLL
                     m_log.AppendLine();
                     m_log.AppendLine("Symptoms present still; this sequence was unsuccessful.");
 
-                    if (m_requriesUserConfirmation)
+                    if (m_requiresUserConfirmation)
                     {
                         UserInteractionUtils.Alert(m_failureMessage);
                     }
@@ -290,7 +290,7 @@ namespace IEDiagDLL
                 m_log.AppendLine("Exception thrown while checking symptoms:");
                 m_log.AppendLine(e.ToString());
 
-                if (m_requriesUserConfirmation)
+                if (m_requiresUserConfirmation)
                 {
                     UserInteractionUtils.Alert(m_failureMessage);
                 }
@@ -301,7 +301,7 @@ namespace IEDiagDLL
             m_log.AppendLine();
             m_log.AppendLine("Symptoms no longer present; this sequence was successful.");
 
-            if (m_requriesUserConfirmation)
+            if (m_requiresUserConfirmation)
             {
                 UserInteractionUtils.Alert(m_successMessage);
             }

@@ -185,7 +185,7 @@ namespace IEDiagDLL
         /// <param name="nArchBitness">Bitness of the OS.  32 for x86 or 
         /// Wow64 on x64, or 64 on native x64.</param>
         /// <returns>Specified registry key name.</returns>
-        public static string GetDistrubutionUnitsRegKeyName(int nArchBitness)
+        public static string GetDistributionUnitsRegKeyName(int nArchBitness)
         {
             if (64 == nArchBitness)
             {

@@ -125,7 +125,7 @@ namespace IEDiagDLL
             foreach (WinINETProxyInfo connectoid in connectoids)
             {
                 // The result is ignored; for the IE type it is always true.
-                SetConnectoidProxyConfiguation(connectoid, NetworkProxyType.IE, null);
+                SetConnectoidProxyConfiguration(connectoid, NetworkProxyType.IE, null);
             }
 
             AddToLog("Writing new values to the registry...");

@@ -149,7 +149,7 @@ namespace IEDiagDLL
             {
                 // The check above guarantees the proxy string is non-empty, so this call does not
                 // return false.
-                SetConnectoidProxyConfiguation(connectoid, NetworkProxyType.Fixed, m_fixedProxy);
+                SetConnectoidProxyConfiguration(connectoid, NetworkProxyType.Fixed, m_fixedProxy);
             }
 
             AddToLog("Writing new values to the registry...");

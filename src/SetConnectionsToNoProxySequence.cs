@@ -125,7 +125,7 @@ namespace IEDiagDLL
             AddToLog("Setting each connectoid to use no proxy...");
             foreach (WinINETProxyInfo connectoid in connectoids)
             {
-                SetConnectoidProxyConfiguation(connectoid, NetworkProxyType.None, null);
+                SetConnectoidProxyConfiguration(connectoid, NetworkProxyType.None, null);
             }
 
             AddToLog("Writing new values to the registry...");

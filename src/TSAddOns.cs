@@ -25,7 +25,7 @@ namespace IEDiagDLL
         /// Nothing shown here fills this list, so the report depends on the log text unless the
         /// list is filled elsewhere.
         /// </summary>
-        private List<SuspectedAddOn> m_SuspectedaddOns;
+        private List<SuspectedAddOn> m_SuspectedAddOns;
         private List<EventLogEntryDetails> m_evtLogEntries;
         private StringBuilder m_Log;
         #endregion
@@ -58,7 +58,7 @@ namespace IEDiagDLL
 
             m_evtLogEntries = new List<EventLogEntryDetails>();
 
-            m_SuspectedaddOns = new List<SuspectedAddOn>();
+            m_SuspectedAddOns = new List<SuspectedAddOn>();
 
             m_Log = new StringBuilder();
 
@@ -101,7 +101,7 @@ namespace IEDiagDLL
         {
             // A report is produced if there are suspects or any log text; with neither, the result
             // is null.
-            if (m_SuspectedaddOns.Count == 0 && m_Log.Length == 0)
+            if (m_SuspectedAddOns.Count == 0 && m_Log.Length == 0)
             {
                 return null;
             }
@@ -114,7 +114,7 @@ namespace IEDiagDLL
 
             XmlElement addOnNode;
 
-            foreach (SuspectedAddOn suspectedAddOn in m_SuspectedaddOns)
+            foreach (SuspectedAddOn suspectedAddOn in m_SuspectedAddOns)
             {
                 addOnNode = m_xmlDoc.CreateElement("SuspectedAddOn");
                 addOnNode.SetAttribute("Name", suspectedAddOn.AddOnDetails.Name);

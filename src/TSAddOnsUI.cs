@@ -77,7 +77,7 @@ namespace IEDiagDLL
         /// <summary>
         /// List of SuspectedAddOn objects based on AddOns removed that correlate to verification messages in IE
         /// </summary>
-        private List<SuspectedAddOn> m_SuspectedaddOns;
+        private List<SuspectedAddOn> m_SuspectedAddOns;
         /// <summary>
         /// List of SuspectedAddOns objects the user asked to disable (should always be a subset of the m_suspectedAddOns member)
         /// </summary>
@@ -115,7 +115,7 @@ namespace IEDiagDLL
             m_DisabledAddOns = new List<AddOnDetails>();
             m_UserEnabledAddOns = new List<AddOnDetails>();
             m_evtLogEntries = new List<EventLogEntryDetails>();
-            m_SuspectedaddOns = new List<SuspectedAddOn>();
+            m_SuspectedAddOns = new List<SuspectedAddOn>();
             m_UserDisabledAddOns = new List<SuspectedAddOn>();
             m_Log = new StringBuilder();
 
@@ -284,7 +284,7 @@ namespace IEDiagDLL
 
             string strListOfAddOnsToDisable = "";
 
-            if (m_SuspectedaddOns.Count > 0)
+            if (m_SuspectedAddOns.Count > 0)
             {
 
                 m_Log.AppendLine("------------------------------------------------------");
@@ -299,7 +299,7 @@ namespace IEDiagDLL
                 strListOfAddOnsToDisable += "<TD>Probability</td>";
                 strListOfAddOnsToDisable += "</tr>";
 
-                foreach (SuspectedAddOn suspectedAddOn in m_SuspectedaddOns)
+                foreach (SuspectedAddOn suspectedAddOn in m_SuspectedAddOns)
                 {
                     // Suspects that are already disabled are left out of the table, although the
                     // list itself still contains them.
@@ -508,7 +508,7 @@ namespace IEDiagDLL
         private int BuildListOfSuspectAddOns()
         {
             // Helpers and lists are rebuilt on each run so a second pass does not mix in results
-            // from the previous scan; m_SuspectedaddOns is not reset here.
+            // from the previous scan; m_SuspectedAddOns is not reset here.
             m_AddOnUtils = new AddOnUtils(m_IEConfig);
             m_EventLogUtils = new EventLogUtils();
             m_AddOnsUsedByIE = new List<AddOnDetails>();
@@ -529,7 +529,7 @@ namespace IEDiagDLL
             objLog.Dispose();
 
             // Returns the add-on count, not a suspect count; the caller ignores the result and
-            // tests m_SuspectedaddOns instead.
+            // tests m_SuspectedAddOns instead.
             if (m_evtLogEntries.Count == 0)
             {
                 return m_AddOnsUsedByIE.Count;
@@ -538,7 +538,7 @@ namespace IEDiagDLL
             int numSuspectAddOns = m_AddOnUtils.BuildListofSuspectedAddOns(
                 m_AddOnsUsedByIE,
                 m_evtLogEntries,
-                ref m_SuspectedaddOns,
+                ref m_SuspectedAddOns,
                 ref m_Log);
 
             return numSuspectAddOns;
@@ -601,7 +601,7 @@ namespace IEDiagDLL
             {
                 BuildListOfSuspectAddOns();
 
-                if (m_SuspectedaddOns.Count == 0)
+                if (m_SuspectedAddOns.Count == 0)
                 {
                     m_CurrentPage = PAGE_TYPE.NoAddOnsFound;
                     ShowNoAddOnsFoundMessage();
@@ -635,12 +635,12 @@ namespace IEDiagDLL
         {
             bool fQuestionResult = false;
 
-            if (m_SuspectedaddOns.Count == 0)
+            if (m_SuspectedAddOns.Count == 0)
             {
                 return;
             }
 
-            foreach (SuspectedAddOn suspectedAddOn in m_SuspectedaddOns)
+            foreach (SuspectedAddOn suspectedAddOn in m_SuspectedAddOns)
             {
                 // Determine if user selected this check box
                 fQuestionResult = (bool)objWebBrowser.Document.InvokeScript(
