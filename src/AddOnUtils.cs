@@ -226,8 +226,7 @@ namespace IEDiagDLL
                     // Set probability rank.
                     if (suspectedAddon.EventLogEntries.Count > 0)
                     {
-                        DateTime dtCheck = new DateTime();
-                        dtCheck = DateTime.Now;
+                        DateTime dtCheck = DateTime.Now;
                         // The cutoff is five days before now in local time. For example, at noon
                         // on the 20th, events after noon on the 15th rank High.
                         dtCheck = dtCheck.Subtract(TimeSpan.FromDays(5));  // 5 days ago
@@ -241,8 +240,7 @@ namespace IEDiagDLL
                         }
                         else
                         {
-                            dtCheck = DateTime.Now;
-                            dtCheck = dtCheck.Subtract(TimeSpan.FromDays(10));  // 10 days ago
+                            dtCheck = DateTime.Now.Subtract(TimeSpan.FromDays(10));  // 10 days ago
 
                             if (suspectedAddon.EventLogEntries[0].TimeGenerated.CompareTo(dtCheck) > 0)
                             {
@@ -322,9 +320,7 @@ namespace IEDiagDLL
         {
             // Names are tried in order: MenuText, ButtonText, the CLSID entry's name, then the
             // key's default value. The first one that is not empty wins.
-            String strName = "unknown";
-
-            strName = (String)regKeyAddOn.GetValue("MenuText");
+            String strName = (String)regKeyAddOn.GetValue("MenuText");
             if (strName != null && strName.Length > 0)
             {
                 return strName;

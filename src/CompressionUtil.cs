@@ -47,7 +47,6 @@ namespace IEDiagDLL
                     return false;
                 }
 
-                long llLengthIn = fsIn.Length;
                 byte[] bIn = new byte[fsIn.Length];
 
 
@@ -79,7 +78,6 @@ namespace IEDiagDLL
 
 
                 gOut.Write(bIn, 0, bIn.Length);
-                long llLengthOut = fsOut.Length;
 
                 gOut.Close();
                 gOut = null;

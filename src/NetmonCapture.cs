@@ -43,8 +43,7 @@ namespace IEDiagDLL
 
         private bool StartCapture()
         {
-            UInt32 err = ERROR_SUCCESS;
-            err = NetmonAPI.NmOpenCaptureEngine(out m_hCaptureEngine);
+            UInt32 err = NetmonAPI.NmOpenCaptureEngine(out m_hCaptureEngine);
             if (err != ERROR_SUCCESS)
             {
                 this.AddErrorText("NmOpenCaptureEngine returned " + err);

@@ -684,7 +684,6 @@ namespace IEDiagDLL
                     string[] astrValue = (string[])regKey.GetValue(strValueName);
                     if (astrValue.Length > 0)
                     {
-                        strValue = "";
                         strValue = astrValue[0];
                         for (int nCount = 1; nCount < astrValue.Length; nCount++)
                         {
@@ -700,7 +699,6 @@ namespace IEDiagDLL
                     byte[] abValue = (byte[])regKey.GetValue(strValueName);
                     if (abValue.Length > 0)
                     {
-                        strValue = "";
                         strValue = String.Format(CultureInfo.InvariantCulture, "{0:X2}", abValue[0]);
                         for (int nCount = 1; nCount < abValue.Length; nCount++)
                         {
