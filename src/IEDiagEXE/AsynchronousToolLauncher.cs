@@ -92,8 +92,8 @@ namespace IEDiagEXE
         {
             m_engine = engine;
             // The thread is marked as a background thread below, so it does not keep the process
-            // alive on exit. Nothing shown ever clears m_active, so the loop runs for the life of
-            // the process.
+            // alive on exit. Nothing clears m_active, so the loop runs for the life of the
+            // process.
             m_toolsThread = new Thread(new ThreadStart(RunToolsAndCaptureSuccess));
             m_resetEvent = new AutoResetEvent(false);
             m_active = true;
